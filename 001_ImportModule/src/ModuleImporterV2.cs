@@ -53,7 +53,7 @@ public class CImportModule
         string logfile = "";
 
         string AdminMyDocs = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        string CacheDir = AdminMyDocs + "\\LORLALOR\\CachedData 2.1\\Local Machine";
+        string CacheDir = AdminMyDocs + "/LORLALOR/CachedData 2.1/Local Machine";
         Runspace myRunSpace = RunspaceFactory.CreateRunspace(m_ScriptHost);
         // With a default choice returned and dialogs suppressed, a module that prompts during
         // import cannot stop the silent run.
@@ -74,7 +74,7 @@ public class CImportModule
 
         #endregion
 
-        logfile = CacheDir + "\\";
+        logfile = CacheDir + "/";
         // IntPtr.Size is 8 in a 64-bit process. Separate log names keep 32-bit and 64-bit runs
         // from overwriting each other's log.
         if (IntPtr.Size == 8)
@@ -123,7 +123,7 @@ public class CImportModule
         // The output folder depends on the version. For example, version 2 gives "ModuleCacheV2".
         // GetUpdatedModules and GenerateCache hard-code the V2 folder, so they only look at files
         // written with version 2.
-        string OutputDir = string.Format( "{0}\\LORLALOR\\PresetCache 2.1\\ModuleCacheV{1}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), PowerShellVersion);
+        string OutputDir = string.Format( "{0}/LORLALOR/PresetCache 2.1/ModuleCacheV{1}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), PowerShellVersion);
         if (!System.IO.Directory.Exists(OutputDir))
         {
             System.IO.Directory.CreateDirectory(OutputDir);
@@ -145,7 +145,7 @@ public class CImportModule
     {
         Collection<PSObject> result = null;
 
-        string OutputDir = string.Format("{0}\\LORLALOR\\PresetCache 2.1\\ModuleCacheV{1}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), PowerShellVersion);
+        string OutputDir = string.Format("{0}/LORLALOR/PresetCache 2.1/ModuleCacheV{1}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), PowerShellVersion);
         PowerShell ps = PowerShell.Create();
 
         ps.Runspace = CacheRunSpace;
@@ -265,7 +265,7 @@ public class CImportModule
     {
         Collection<PSObject> result = null;
 
-        string OutputDir = string.Format("{0}\\LORLALOR\\PresetCache 2.1\\ModuleCacheV{1}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), PowerShellVersion);
+        string OutputDir = string.Format("{0}/LORLALOR/PresetCache 2.1/ModuleCacheV{1}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), PowerShellVersion);
         PowerShell ps = PowerShell.Create();
 
         ps.Runspace = CacheRunSpace;
@@ -489,7 +489,7 @@ public class CImportModule
         Collection<PSObject> result = null;
         StringBuilder sb = new StringBuilder();
         string CacheDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        CacheDir += "\\LORLALOR\\PresetCache 2.1\\ModuleCacheV2\\";
+        CacheDir += "/LORLALOR/PresetCache 2.1/ModuleCacheV2/";
         sb.Append("$modules = Get-Module -listavailable\r\n");
         sb.Append("foreach($mod in $modules)\r\n");
         sb.Append("{\r\ntry {\r\n");
@@ -544,14 +544,14 @@ public class CImportModule
 
                     if (v.Length > 0)
                     {
-                        // Example: module "Foo" with version "1.2" gives CacheDir + "\Foo.1.2.".
+                        // Example: module "Foo" with version "1.2" gives CacheDir + "/Foo.1.2.".
                         // The file names below then end in "cmdlets", "alias" and "syntax".
-                        // CacheDir already ends in a backslash, so the separator appears twice.
-                        longpath.AppendFormat("{0}\\{1}.{2}.", CacheDir, n, v);
+                        // CacheDir already ends in a slash, so the separator appears twice.
+                        longpath.AppendFormat("{0}/{1}.{2}.", CacheDir, n, v);
                     }
                     else
                     {
-                        longpath.AppendFormat("{0}\\{1}.", CacheDir, n);
+                        longpath.AppendFormat("{0}/{1}.", CacheDir, n);
                     }
 
                     string cmdletFile = longpath.ToString() + "cmdlets";
@@ -620,13 +620,13 @@ public class CImportModule
         m_ScriptHost = new PWSHHost();
 
         string AdminMyDocs = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        AdminMyDocs += "\\LORLALOR\\CachedData 2.1\\Local Machine";
+        AdminMyDocs += "/LORLALOR/CachedData 2.1/Local Machine";
         if (!System.IO.Directory.Exists(AdminMyDocs))
         {
             System.IO.Directory.CreateDirectory(AdminMyDocs);
         }
         string CacheDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        CacheDir += "\\LORLALOR\\PresetCache 2.1\\ModuleCacheV2\\";
+        CacheDir += "/LORLALOR/PresetCache 2.1/ModuleCacheV2/";
 
         List<string> SnapinList = new List<string>();
         List<string> ModuleList = new List<string>();
@@ -676,7 +676,7 @@ public class CImportModule
 
             GetSnapins(ref myRunSpace, ref SnapinList);
 
-            logfile = AdminMyDocs + "\\";
+            logfile = AdminMyDocs + "/";
             if (IntPtr.Size == 8)
             {
                 logfile += "SnapinV2_64bit.log";
@@ -707,7 +707,7 @@ public class CImportModule
 
         #endregion
 
-        logfile = AdminMyDocs + "\\";
+        logfile = AdminMyDocs + "/";
         if (IntPtr.Size == 8)
         {
             logfile += "ModuleV2_64bit.log";
@@ -773,11 +773,11 @@ public class CImportModule
                         {
                             // These paths must be built the same way as in GetUpdatedModules, or
                             // the check below looks for the wrong files.
-                            sbsave.AppendFormat("{0}\\{1}.{2}.", CacheDir, module, strVers);
+                            sbsave.AppendFormat("{0}/{1}.{2}.", CacheDir, module, strVers);
                         }
                         else
                         {
-                            sbsave.AppendFormat("{0}\\{1}.", CacheDir, module);
+                            sbsave.AppendFormat("{0}/{1}.", CacheDir, module);
                         }
 
                         string cmdletFile = sbsave.ToString() + "cmdlets";
@@ -916,128 +916,6 @@ public class CImportModule
 
 namespace ImportModule
 {
-    /// <summary>
-    /// A minimal host that lets the runspace run without a console. Prompts return defaults, and
-    /// output goes to a window through SendMessage.
-    /// </summary>
-    class PWSHHost : PSHost
-    {
-        /// <summary>
-        /// Culture is captured once, when the host is built, from the thread that builds it. Later
-        /// culture changes on that thread are not seen.
-        /// </summary>
-        private CultureInfo originalCultureInfo =
-            System.Threading.Thread.CurrentThread.CurrentCulture;
-
-        private CultureInfo originalUICultureInfo =
-            System.Threading.Thread.CurrentThread.CurrentUICulture;
-
-        /// <summary>
-        /// The id is static, so every host instance in the process reports the same InstanceId.
-        /// </summary>
-        private static Guid myId = Guid.NewGuid();
-
-        private PWSHHostUserInterface myHostUserInterface = new PWSHHostUserInterface();
-
-        private IntPtr m_HostWindow = (IntPtr) 0;
-
-
-        public PWSHHost()
-            : base()
-        {
-        }
-
-        /// <summary>
-        /// Only this constructor sets a target window. With the parameterless one, output is sent
-        /// to a zero handle.
-        /// </summary>
-        public PWSHHost(IntPtr HostWindow)
-            :base()
-        {
-            m_HostWindow = HostWindow;
-            myHostUserInterface.m_HostWindow = HostWindow;
-        }
-
-        public override System.Globalization.CultureInfo CurrentCulture
-        {
-            get
-            {
-                return this.originalCultureInfo;
-            }
-        }
-
-        public override System.Globalization.CultureInfo CurrentUICulture
-        {
-            get
-            {
-                return this.originalUICultureInfo;
-            }
-        }
-
-        public override void EnterNestedPrompt()
-        {
-        }
-
-        public override void ExitNestedPrompt()
-        {
-        }
-
-        public override Guid InstanceId
-        {
-            get
-            {
-                return PWSHHost.myId;
-            }
-        }
-
-        public override string Name
-        {
-            get
-            {
-                return "PrimalScriptHostImplementation";
-            }
-        }
-
-        public override void NotifyBeginApplication()
-        {
-        }
-
-        public override void NotifyEndApplication()
-        {
-        }
-
-        public override void SetShouldExit(int exitCode)
-        {
-        }
-
-        public override PSHostUserInterface UI
-        {
-            get
-            {
-                return this.myHostUserInterface;
-            }
-        }
-        public PWSHHostUserInterface _UI
-        {
-            get
-            {
-                return this.myHostUserInterface;
-            }
-        }
-
-        public override Version Version
-        {
-            get
-            {
-                return new Version(3, 0, 0, 0);
-            }
-        }
-
-        public void CleanProgressDialogs()
-        {
-            this.myHostUserInterface.CleanProgressDialogs();
-        }
-    }
     /// <summary>
     /// Answers every prompt without any user: empty input, the default choice and an empty
     /// credential. This lets modules import silently.

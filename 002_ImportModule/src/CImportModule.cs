@@ -67,7 +67,7 @@ public class CImportModule
         m_ScriptHost = new PWSHHost();
         string LogName = "";
         string Folder =  Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        Folder += @"\SAPIEN\CachedData 2.1\Local Machine";
+        Folder += @"/SAPIEN/CachedData 2.1/Local Machine";
 
         Runspace myRunSpace = RunspaceFactory.CreateRunspace(m_ScriptHost);
         m_ScriptHost._UI.ReturnDefaultChoice = true;
@@ -81,7 +81,7 @@ public class CImportModule
         ps.Runspace = myRunSpace;
         ps.AddScript(Functions);
         ps.Invoke();
-        LogName = Folder + @"\";
+        LogName = Folder + @"/";
         // IntPtr.Size is 8 in a 64-bit process, so the 32-bit and 64-bit runs write to separate
         // logs.
         if (IntPtr.Size == 8)
@@ -123,7 +123,7 @@ public class CImportModule
         PowerShell ps = PowerShell.Create();
         ps.Runspace = CacheRunSpace;
         StringBuilder Info = new StringBuilder();
-        String cachePath = String.Format("{0}\\LORLALOR\\PresetCache 2.1\\ModuleCacheV{1}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), PowerShellVersion);
+        String cachePath = String.Format("{0}/LORLALOR/PresetCache 2.1/ModuleCacheV{1}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), PowerShellVersion);
             
         if (!Directory.Exists(cachePath)) Directory.CreateDirectory(cachePath);
         
@@ -148,7 +148,7 @@ public class CImportModule
         ps.AddScript(sb.ToString(),false);
         String theTypeFileName = ps.Invoke()[0].ToString();
         String typeFile;
-        typeFile = cachePath + "\\" + theTypeFileName;
+        typeFile = cachePath + "/" + theTypeFileName;
         // The core type cache is built only when its file is missing, and only from the top level
         // of $PSHome. Format files are left out.
         if (!File.Exists(typeFile))
@@ -184,7 +184,7 @@ public class CImportModule
     private int GenerateCacheForModule(string ModulePath, ref Runspace CacheRunSpace, ref StringBuilder Info, int PowerShellVersion, StreamWriter ModuleLogger)
     {
         Collection<PSObject> collPSObjects = null;
-        string cachePath = String.Format("{0}\\LORLALOR\\PresetCache 2.1\\ModuleCacheV{1}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), PowerShellVersion);
+        string cachePath = String.Format("{0}/LORLALOR/PresetCache 2.1/ModuleCacheV{1}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), PowerShellVersion);
         PowerShell ps = PowerShell.Create();
         ps.Runspace = CacheRunSpace;
         StringBuilder moduleLoadScript = new StringBuilder();
@@ -275,7 +275,7 @@ public class CImportModule
 
                 String typeFile;
                 typeFile = cachePath;
-                typeFile += "\\" + collPSObjects[0].ToString();
+                typeFile += "/" + collPSObjects[0].ToString();
                 int n_file = collPSObjects.Count - 1;
                 string[] sourceFile = new string[n_file];
                 for (int filecounter = 1; filecounter <= n_file; filecounter++)
@@ -318,7 +318,7 @@ public class CImportModule
         ref StringBuilder Info, int PowerShellVersion, StreamWriter ModuleLogger)
     {
         Collection<PSObject> collPSObjects = null;
-        string cachePath = String.Format("{0}\\LORLALOR\\PresetCache 2.1\\ModuleCacheV{1}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), PowerShellVersion);
+        string cachePath = String.Format("{0}/LORLALOR/PresetCache 2.1/ModuleCacheV{1}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), PowerShellVersion);
         PowerShell ps = PowerShell.Create();
         ps.Runspace = CacheRunSpace;
         StringBuilder moduleLoadScript = new StringBuilder();
@@ -520,7 +520,7 @@ public class CImportModule
         Collection<PSObject> collPSObjects = null;
         StringBuilder cmd = new StringBuilder();
         string Folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        Folder += @"\SAPIEN\PresetCache 2.1\ModuleCacheV3\";
+        Folder += @"/SAPIEN/PresetCache 2.1/ModuleCacheV3/";
 
         cmd.Append("$modules = Get-Module -listavailable\r\n");
         cmd.Append("foreach($mod in $modules)\r\n");
@@ -556,11 +556,11 @@ public class CImportModule
                         else
                             description = "";
 
-                        // An empty version gives "<folder>\\<name>." and not "<folder>\\<name>..".
+                        // An empty version gives "<folder>/<name>." and not "<folder>/<name>..".
                         if (version.Length > 0)
-                            Folderpath.AppendFormat("{0}\\{1}.{2}.", Folder, name, version);
+                            Folderpath.AppendFormat("{0}/{1}.{2}.", Folder, name, version);
                         else
-                            Folderpath.AppendFormat("{0}\\{1}.", Folder, name);
+                            Folderpath.AppendFormat("{0}/{1}.", Folder, name);
 
                         string fileCmdletName = Folderpath.ToString() + "cmdlets";
                         string fileAliasName = Folderpath.ToString() + "alias";
@@ -621,13 +621,13 @@ public class CImportModule
 
         m_ScriptHost = new PWSHHost();
         string Folder =  Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        Folder += @"\SAPIEN\CachedData 2.1\Local Machine";
+        Folder += @"/SAPIEN/CachedData 2.1/Local Machine";
 
         if (!Directory.Exists(Folder))
             Directory.CreateDirectory(Folder);
 
         string cachePath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        cachePath += @"\SAPIEN\PresetCache 2.1\ModuleCacheV3\";
+        cachePath += @"/SAPIEN/PresetCache 2.1/ModuleCacheV3/";
 
 
         List<string> ListSnapins = new List<string>();
@@ -668,7 +668,7 @@ public class CImportModule
         if (!SkipSnapins)
         {
             GetSnapins(ref myRunSpace, ref ListSnapins);
-            LogName = Folder + @"\";
+            LogName = Folder + @"/";
             if (IntPtr.Size == 8)
             {
                 LogName += "SnapinV" + POWERSHELLVERSION.ToString() + "_64bit.log";
@@ -699,7 +699,7 @@ public class CImportModule
             logFile.Close();
         }
 
-        LogName = Folder + @"\";
+        LogName = Folder + @"/";
         if (IntPtr.Size == 8)
         {
             LogName += "ModuleV" + POWERSHELLVERSION.ToString() + "_64bit.log";
@@ -758,12 +758,12 @@ public class CImportModule
                         }
 
                         // This path must match the naming used in GetUpdatedModules,
-                        // "<folder>\\<name>.<version>.", or a newly built cache is reported as
+                        // "<folder>/<name>.<version>.", or a newly built cache is reported as
                         // missing.
                         if (infoString.Length > 0)
-                            Filepath.AppendFormat("{0}\\{1}.{2}.", cachePath, moduleName, infoString);
+                            Filepath.AppendFormat("{0}/{1}.{2}.", cachePath, moduleName, infoString);
                         else
-                            Filepath.AppendFormat("{0}\\{1}.", cachePath, moduleName);
+                            Filepath.AppendFormat("{0}/{1}.", cachePath, moduleName);
 
                         string fileCmdletName = Filepath.ToString() + "cmdlets";
                         string fileAliasName = Filepath.ToString() + "alias";

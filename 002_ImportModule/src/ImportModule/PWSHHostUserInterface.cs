@@ -31,6 +31,16 @@ namespace ImportModule
         private const uint WMU_SETBREAKSTATE        = 2042;
         private const uint WMU_CONSOLEOUTPUT        = 2056;
 
+        /// <summary>
+        /// The stream number sent in wParam with each line of output.
+        /// </summary>
+        private enum Stream : uint
+        {
+            Error = 2,
+            Output = 4,
+            Debug = 5
+        }
+
 
         /// <summary>
         /// Stays zero until it is set. Output sent before then goes nowhere.

@@ -1,0 +1,56 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace ImportModule.Tests
+{
+    public class ImportTests
+    {
+        [Theory]
+        [InlineData(2)]
+        [InlineData(3)]
+        public void ImportWritesTheCacheFilesAndReturnsTheRecord(int part)
+        {
+            string prefix = TestEnvironment.ClearCache(part, "Foo.1.2.0.");
+
+            string record = TestEnvironment.NewImporter(part).Import("Foo", part);
+
+            Assert.Equal("Foo|1.2.0|Foo tools second line", record);
+            Assert.Equal(new[] { "Get-Foo", "Set-Foo" }, File.ReadAllLines(prefix + "cmdlets"));
+            Assert.Equal(new[] { "gfoo|Get-Foo" }, File.ReadAllLines(prefix + "alias"));
+            Assert.Equal(new[] { "Get-Foo [[-Name] <string>] [[-Count] <int>]", "Set-Foo [-Value] <string> [<CommonParameters>]" }, File.ReadAllLines(prefix + "syntax"));
+            if (part == 3)
+            {
+                Assert.Contains("Size|System.Int64|Length", File.ReadAllLines(prefix + "types"));
+            }
+            else
+            {
+                Assert.False(File.Exists(prefix + "types"));
+            }
+        }
+
+        [Theory]
+        [InlineData(2)]
+        [InlineData(3)]
+        public void ImportWithoutALogFolderShowsAMessageAndReturnsNothing(int part)
+        {
+            dynamic importer = TestEnvironment.NewImporter(part);
+            string prefix = TestEnvironment.ClearCache(part, "Foo.1.2.0.");
+            TextWriter error = Console.Error;
+            StringWriter message = new StringWriter();
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(TestEnvironment.ConfigDir, "missing"));
+            Console.SetError(message);
+            try
+            {
+                Assert.Equal("", importer.Import("Foo", part));
+            }
+            finally
+            {
+                Console.SetError(error);
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TestEnvironment.ConfigDir);
+            }
+            Assert.Equal("Cache Import: Unable to open or create log file.", message.ToString().Trim());
+            Assert.False(File.Exists(prefix + "cmdlets"));
+        }
+    }
+}
