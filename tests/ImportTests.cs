@@ -38,7 +38,8 @@ namespace ImportModule.Tests
             string prefix = TestEnvironment.ClearCache(part, "Foo.1.2.0.");
             TextWriter error = Console.Error;
             StringWriter message = new StringWriter();
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(TestEnvironment.ConfigDir, "missing"));
+            // .NET gives no ApplicationData for a folder that does not exist, so an empty one.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(TestEnvironment.ConfigDir, "empty")).FullName);
             Console.SetError(message);
             try
             {

@@ -520,7 +520,7 @@ public class CImportModule
         Collection<PSObject> collPSObjects = null;
         StringBuilder cmd = new StringBuilder();
         string Folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        Folder += @"/SAPIEN/PresetCache 2.1/ModuleCacheV3/";
+        Folder += @"/LORLALOR/PresetCache 2.1/ModuleCacheV3/";
 
         cmd.Append("$modules = Get-Module -listavailable\r\n");
         cmd.Append("foreach($mod in $modules)\r\n");
@@ -627,7 +627,7 @@ public class CImportModule
             Directory.CreateDirectory(Folder);
 
         string cachePath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        cachePath += @"/SAPIEN/PresetCache 2.1/ModuleCacheV3/";
+        cachePath += @"/LORLALOR/PresetCache 2.1/ModuleCacheV3/";
 
 
         List<string> ListSnapins = new List<string>();
@@ -650,7 +650,7 @@ public class CImportModule
         // Autoloading is turned off while the core commands are captured, so that only core
         // cmdlets land in $Global:CoreCmdlets and the core cache. It is turned back on after the
         // core cache is built.
-        ps.AddScript("$PSModuleAutoloadingPreference = \"None\"\r\n$Global:CoreCmdlets = get-command -commandtype cmdlet, alias, function, workflow");
+        ps.AddScript("$PSModuleAutoloadingPreference = \"None\"\r\n$Global:CoreCmdlets = get-command -commandtype cmdlet, alias, function");
         ps.Invoke();
         // The embedded helper script defines Build-CoreCache, Build-ModuleCache and
         // Get-ModulePath, so it must run before any cache step.
