@@ -852,13 +852,15 @@ public class CImportModule
                 string version = result[0].ToString().Trim();
                 sb2.AppendFormat("{0}|{1}|{2}", module, version, result[1].ToString().Trim());
                 string data = sb2.ToString();
-                // Only "\r\n" is collapsed here. A lone "\r" or "\n" in a description stays as it
-                // is.
+                // "\r\n" becomes one space, then a lone "\r" is dropped and a lone "\n" becomes a
+                // space, so the record stays on one line.
                 if (data.IndexOf("\r\n") != -1)
                 {
                     data = data.Replace("\r\n", " ");
 
                 }
+                data = data.Replace("\r", "");
+                data = data.Replace("\n", " ");
 
                 Info.Append(data);
 
@@ -901,6 +903,8 @@ public class CImportModule
                     data = data.Replace("\r\n", " ");
 
                 }
+                data = data.Replace("\r", "");
+                data = data.Replace("\n", " ");
 
                 Info.Append(data);
 

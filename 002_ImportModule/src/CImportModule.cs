@@ -832,9 +832,12 @@ public class CImportModule
                 infoBuilder.AppendFormat("{0}|{1}|{2}", module, Version, collPSObjects[1].ToString().Trim());
                 string info = infoBuilder.ToString();
                 
-                // Only CRLF pairs are flattened here; a lone "\n" in a description stays as it is.
+                // CRLF pairs become one space, then a lone "\r" is dropped and a lone "\n" becomes a
+                // space, so the record stays on one line.
                 if(info.IndexOf("\r\n") != -1)
                     info = info.Replace("\r\n", " ");
+                info = info.Replace("\r", "");
+                info = info.Replace("\n", " ");
 
                 Info.Append(info);
             }
@@ -873,6 +876,8 @@ public class CImportModule
 
                 if (info.IndexOf("\r\n") != -1)
                     info = info.Replace("\r\n", " ");
+                info = info.Replace("\r", "");
+                info = info.Replace("\n", " ");
 
                 Info.Append(info);
             }
