@@ -42,11 +42,11 @@ namespace ImportModule.Tests
         }
 
         /// <summary>
-        /// Deletes a module's cache files and returns the path they share, up to the extension.
+        /// Deletes a module's cache files, making the cache folder where it is missing, and returns the path they share, up to the extension.
         /// </summary>
         public static string ClearCache(int part, string fileName)
         {
-            string prefix = Path.Combine(CacheDir(part), fileName);
+            string prefix = Path.Combine(Directory.CreateDirectory(CacheDir(part)).FullName, fileName);
             foreach (string extension in new[] { "cmdlets", "alias", "syntax", "types" })
             {
                 File.Delete(prefix + extension);
