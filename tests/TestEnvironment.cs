@@ -42,7 +42,8 @@ namespace ImportModule.Tests
         }
 
         /// <summary>
-        /// Deletes a module's cache files, making the cache folder where it is missing, and returns the path they share, up to the extension.
+        /// Deletes a module's cache files, making the cache folder where it is missing, and returns
+        /// the path they share, up to the extension.
         /// </summary>
         public static string ClearCache(int part, string fileName)
         {
