@@ -32,6 +32,21 @@ namespace ImportModule.Tests
         [Theory]
         [InlineData(2)]
         [InlineData(3)]
+        public void ImportLoadsTheModuleOnce(int part)
+        {
+            // The module adds a line to a file beside it each time it is loaded.
+            string folder = Directory.CreateTempSubdirectory("ImportModule.Counted.").FullName;
+            string module = Path.Combine(folder, "Counted.psm1");
+            File.WriteAllText(module, "Add-Content -LiteralPath (Join-Path $PSScriptRoot 'imports.txt') -Value 'loaded'\nfunction Get-Counted {}\n");
+
+            TestEnvironment.NewImporter(part).Import(module, part);
+
+            Assert.Single(File.ReadAllLines(Path.Combine(folder, "imports.txt")));
+        }
+
+        [Theory]
+        [InlineData(2)]
+        [InlineData(3)]
         public void ImportWithoutALogFolderShowsAMessageAndReturnsNothing(int part)
         {
             dynamic importer = TestEnvironment.NewImporter(part);

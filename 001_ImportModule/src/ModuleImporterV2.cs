@@ -195,6 +195,7 @@ public class CImportModule
                 // and the indexing in step.
                 sb3.AppendFormat("Build-ModuleCache $module \"{0}\"\r\n$module.name\r\n$module.version.ToString()\r\n$module.description\r\n", OutputDir);
                 sb3.Append("}\r\n");
+                ps.Commands.Clear();
                 ps.AddScript(sb3.ToString(), false);
                 result = ps.Invoke();
                 if (result.Count >= 2)
@@ -230,6 +231,7 @@ public class CImportModule
                 // The module is unloaded after its cache is written, so the next module cached in
                 // this shared runspace starts without its commands loaded.
                 sb4.Append("if($bImported -eq $true) {Remove-Module -ModuleInfo $module}");
+                ps.Commands.Clear();
                 ps.AddScript(sb4.ToString(), false);
                 result = ps.Invoke();
 
@@ -250,6 +252,7 @@ public class CImportModule
         sb5.Append("Remove-Module -Name \"");
         sb5.Append("$CacheTargetName");
         sb5.Append("\" -ErrorAction SilentlyContinue\n");
+        ps.Commands.Clear();
         ps.AddScript(sb5.ToString(), false);
         result = ps.Invoke();
 
@@ -293,6 +296,7 @@ public class CImportModule
 
 
                 sb2.AppendFormat("Build-ModuleCache $module \"{0}\"\r\n$module.name\r\n$module.version.ToString()\r\n$module.description\r\n", OutputDir);
+                ps.Commands.Clear();
                 ps.AddScript(sb2.ToString(), false);
                 result = ps.Invoke();
                 if (result.Count >= 2)
@@ -332,6 +336,7 @@ public class CImportModule
         sb4.Append("Remove-PSSnapin -Name \"");
         sb4.Append("$CacheTargetName");
         sb4.Append("\"\n");
+        ps.Commands.Clear();
         ps.AddScript(sb4.ToString(), false);
         result = ps.Invoke();
 
@@ -654,6 +659,7 @@ public class CImportModule
 		
         // The helper functions are loaded after the core snapshot, so they are not counted among
         // the core commands.
+        powershell.Commands.Clear();
         powershell.AddScript(Functions);
         powershell.Invoke();
 
@@ -663,6 +669,7 @@ public class CImportModule
         // The core cache is built before any snapin or module is imported, while the runspace
         // still holds only the core set. Autoloading is turned back on only after this step.
         GenerateCacheForCore(ref myRunSpace,  2);
+        powershell.Commands.Clear();
         powershell.AddScript("$PSModuleAutoloadingPreference = \"All\"");
         powershell.Invoke();
         #endregion

@@ -145,6 +145,7 @@ public class CImportModule
         sb.AppendLine("$fileName");
 
 
+        ps.Commands.Clear();
         ps.AddScript(sb.ToString(),false);
         String theTypeFileName = ps.Invoke()[0].ToString();
         String typeFile;
@@ -154,6 +155,7 @@ public class CImportModule
         if (!File.Exists(typeFile))
         {
             CoreCacheCurrent = false;
+            ps.Commands.Clear();
             ps.AddScript("$PSHome");
             Collection<PSObject> collPSObjects = ps.Invoke();
             var theArray = Directory.GetFiles(collPSObjects[0].ToString(), "*.ps1xml", SearchOption.TopDirectoryOnly);
@@ -240,6 +242,7 @@ public class CImportModule
                 script.AppendFormat("Build-ModuleCache $ModuleNew \"{0}\"\r\n$ModuleNew.name\r\n$ModuleNew.version\r\n$ModuleNew.description\r\n", cachePath);
                 script.Append("}\r\n");
                 script.ToString();
+                ps.Commands.Clear();
                 ps.AddScript(script.ToString(), false);
                 collPSObjects = ps.Invoke();
 
@@ -270,6 +273,7 @@ public class CImportModule
                 script2.Append("$ModuleNew.Name, $ModuleNew.Version\r\n");
                 script2.AppendLine("$fileName");
                 script2.AppendLine("$ModuleNew.ExportedTypeFiles");
+                ps.Commands.Clear();
                 ps.AddScript(script2.ToString(), false);
                 collPSObjects = ps.Invoke();
 
@@ -290,6 +294,7 @@ public class CImportModule
                 // The module is removed only when this method imported it, so a module that was
                 // already loaded stays in the runspace.
                 remmodule.Append("if($bImported -eq $true) {Remove-Module -ModuleInfo $ModuleNew\r\n$bImported = $false }");
+                ps.Commands.Clear();
                 ps.AddScript(remmodule.ToString(), false);
                 collPSObjects = ps.Invoke();                
             }
@@ -308,6 +313,7 @@ public class CImportModule
         txt.Append(EscapeForPowerShell(ModulePath));
         txt.Append("\" -ErrorAction SilentlyContinue\n");
 
+        ps.Commands.Clear();
         ps.AddScript(txt.ToString(), false);
         collPSObjects = ps.Invoke();
 
@@ -342,6 +348,7 @@ public class CImportModule
                 StringBuilder script = new StringBuilder();
                 script.AppendFormat("Build-ModuleCache $module \"{0}\"\r\n$module.name\r\n$module.version.ToString()\r\n$module.description\r\n", cachePath);
                 script.ToString();
+                ps.Commands.Clear();
                 ps.AddScript(script.ToString(), false);
                 collPSObjects = ps.Invoke();
 
@@ -374,6 +381,7 @@ public class CImportModule
         txt.Append(EscapeForPowerShell(ModulePath));
         txt.Append("\"\n");
 
+        ps.Commands.Clear();
         ps.AddScript(txt.ToString(), false);
         collPSObjects = ps.Invoke();
     }
@@ -654,11 +662,13 @@ public class CImportModule
         ps.Invoke();
         // The embedded helper script defines Build-CoreCache, Build-ModuleCache and
         // Get-ModulePath, so it must run before any cache step.
+        ps.Commands.Clear();
         ps.AddScript(Functions);
         ps.Invoke();
 
         // This returns false when the core type cache file did not exist and was just built.
         bool CorePreCacheCurrent = GenerateCacheForCore(ref myRunSpace, POWERSHELLVERSION);
+        ps.Commands.Clear();
         ps.AddScript("$PSModuleAutoloadingPreference = \"All\"");
         ps.Invoke();
 
