@@ -96,15 +96,19 @@ public class CImportModule
         catch (Exception exc)
         {
             MessageBox.Show("Unable to open or create log file.", "Cache Import", MessageBoxButtons.OK);
+            myRunSpace.Close();
             return "";
         }
         if (ModuleLogger == null)
         {
             MessageBox.Show("Unable to open or create log file.", "Cache Import", MessageBoxButtons.OK);
+            myRunSpace.Close();
             return "";
         }
 
         GenerateCacheForModule(ModulePath, ref myRunSpace, ref Info, PowerShellVersion, ModuleLogger);
+        ModuleLogger.Close();
+        myRunSpace.Close();
 
         return Info.ToString();
 	}
@@ -443,6 +447,7 @@ public class CImportModule
         // The host flags are reset so later use of the same host prompts normally again.
         m_ScriptHost._UI.ReturnDefaultChoice = false;
         m_ScriptHost._UI.SuppressDialogs = false;
+        myRunSpace.Close();
 
     }
 

@@ -101,17 +101,20 @@ public class CImportModule
         catch (Exception )
         {
             MessageBox.Show("Unable to open or create log file.", "Cache Import", MessageBoxButtons.OK);
+            myRunSpace.Close();
             return "";
         }
 
         if (logFile == null)
         {
             MessageBox.Show("Unable to open or create log file.", "Cache Import", MessageBoxButtons.OK);
+            myRunSpace.Close();
             return "";
         }
 
             GenerateCacheForModule(ModulePath, ref myRunSpace, ref ModuleInfo, PowerShellVersion,logFile);
         logFile.Close();
+        myRunSpace.Close();
 
         return ModuleInfo.ToString();
 
@@ -445,8 +448,7 @@ public class CImportModule
         StringBuilder ModuleInfo = new StringBuilder();
         StringBuilder SnapinInfo = new StringBuilder();
 
-        // This uses the host that a prior Import or GenerateCache call set up. The runspace here
-        // is never closed.
+        // This uses the host that a prior Import or GenerateCache call set up.
         Runspace myRunSpace = RunspaceFactory.CreateRunspace(m_ScriptHost);
         // Set the Host UI to Silent mode.
         m_ScriptHost._UI.ReturnDefaultChoice = true;
@@ -481,6 +483,7 @@ public class CImportModule
         Modules = ModuleInfo.ToString();
         m_ScriptHost._UI.ReturnDefaultChoice = false;
         m_ScriptHost._UI.SuppressDialogs = false;
+        myRunSpace.Close();
 
         return;
 
