@@ -207,7 +207,7 @@ public class CImportModule
 					StringBuilder sb2 = new StringBuilder();
                     string name = result[0].ToString().Trim();
                     string version = result[1].ToString().Trim();
-                    string description = result[2].ToString().Trim();
+                    string description = (result.Count > 2 && result[2] != null) ? result[2].ToString().Trim() : "";
                     
                     // Replace "\r\n" first so a Windows line break becomes one space and not two.
                     // Lone "\r" is then dropped and lone "\n" becomes a space. The record must
@@ -308,7 +308,7 @@ public class CImportModule
                     StringBuilder sb3 = new StringBuilder();
                     string name = result[0].ToString().Trim();
                     string version = result[1].ToString().Trim();
-                    string description = result[2].ToString().Trim();
+                    string description = (result.Count > 2 && result[2] != null) ? result[2].ToString().Trim() : "";
                     
                     description = description.Replace("\r\n", " ");
                     description = description.Replace("\r", "");

@@ -249,15 +249,13 @@ public class CImportModule
                 ps.AddScript(script.ToString(), false);
                 collPSObjects = ps.Invoke();
 
-                // The check is for two results, but three are read below. A module with an empty
-                // description still yields a third result, because $ModuleNew.description is
-                // written out as its own output.
+                // A missing or null third result (the description) gives an empty description.
                 if (collPSObjects.Count >= 2)
                 {
                     StringBuilder infoBuilder = new StringBuilder();
                     string file = collPSObjects[0].ToString().Trim();
                     string version = collPSObjects[1].ToString().Trim();
-                    string description = collPSObjects[2].ToString().Trim();
+                    string description = (collPSObjects.Count > 2 && collPSObjects[2] != null) ? collPSObjects[2].ToString().Trim() : "";
                     description = description.Replace("\r\n", " ");
                     description = description.Replace("\r", "");
                     description = description.Replace("\n", " ");
@@ -360,7 +358,7 @@ public class CImportModule
                     StringBuilder infoBuilder = new StringBuilder();
                     string file = collPSObjects[0].ToString().Trim();
                     string version = collPSObjects[1].ToString().Trim();
-                    string description = collPSObjects[2].ToString().Trim();
+                    string description = (collPSObjects.Count > 2 && collPSObjects[2] != null) ? collPSObjects[2].ToString().Trim() : "";
                     description = description.Replace("\r\n", " ");
                     description = description.Replace("\r", "");
                     description = description.Replace("\n", " ");
