@@ -143,7 +143,7 @@ public class CImportModule
         sb.AppendLine("$fileName = \"Microsoft.PowerShell.Core.3.0.0.0.types\"");
         sb.AppendLine("if ($null -ne $coreSnapin)");
         sb.AppendLine("{");
-        sb.AppendLine("$fileName = \"{ 0}.{1}.types\" -f $coreSnapin.Name, $coreSnapin.Version");
+        sb.AppendLine("$fileName = \"{0}.{1}.types\" -f $coreSnapin.Name, $coreSnapin.Version");
         sb.AppendLine("}");
         sb.AppendLine("$fileName");
 
