@@ -38,6 +38,17 @@ namespace ImportModule.Tests
         }
 
         [Fact]
+        public void ACodeMethodGetsTheOverloadsOfItsCodeReference()
+        {
+            string typeFile = TypeFile("System.String", "<CodeMethod><Name>IsEmpty</Name><CodeReference><TypeName>System.String</TypeName><MethodName>IsNullOrEmpty</MethodName></CodeReference></CodeMethod>");
+            string cache = Path.Combine(folder, "String.types");
+
+            PSTypeFileConverter.ConvertTypeFilesToCache(cache, new[] { typeFile }, true, null);
+
+            Assert.Equal(new[] { "[Type]", "System.String", "[Methods]", "IsEmpty|System.String|IsNullOrEmpty", "[@@", "System.Boolean", "value|System.String|0", "@@]" }, File.ReadAllLines(cache));
+        }
+
+        [Fact]
         public void MembersWhoseNamesAreNotIdentifiersAndToStringMethodsAreLeftOut()
         {
             string kept = TypeFile("System.Object", "<ScriptProperty><Name>Bad-Name</Name></ScriptProperty><NoteProperty><Name>Note_1</Name></NoteProperty><ScriptMethod><Name>ToString</Name></ScriptMethod><CodeMethod><Name>tostring</Name></CodeMethod><ScriptMethod><Name>Refresh</Name></ScriptMethod>");

@@ -62,6 +62,9 @@ namespace ImportModule
                     // gets saved.
                     var typeDataItems = typeDataExtenders.Values.ToArray();
 
+                    // Runs before resolution, so the converter methods it gives the WMI date
+                    // methods are resolved too.
+                    ApplyManualChanges(typeDataItems);
                     if (resolveTypes) 
                     {
                         foreach (var item in typeDataItems)
@@ -69,9 +72,6 @@ namespace ImportModule
                             ResolveTypes(item, runspace);
                         }
                     }
-                    // Runs after resolution, so the DateTime fallback only fills a type that
-                    // resolution left empty.
-                    ApplyManualChanges(typeDataItems);
 
                     // A write failure is swallowed with everything else here. A partly written
                     // file can remain.
@@ -241,9 +241,8 @@ namespace ImportModule
                     var method = new MethodDataInfo(name);
                     typeData.Methods.Add(method);
 
-                    // A code method's single CodeReference is read from a GetCodeReference
-                    // element.
-                    var referenceElement = FindElement(memberElement, "GetCodeReference");
+                    // A code method's single reference is read from its CodeReference element.
+                    var referenceElement = FindElement(memberElement, "CodeReference");
                     if (referenceElement != null)
                     {
                         method.Get = ProcessCodeReferenceElement(referenceElement);
@@ -380,9 +379,9 @@ namespace ImportModule
         }
 
         /// <summary>
-        /// Rewrites nested generic arguments recursively. The arity is always appended, and each
-        /// argument is split at the top-level comma only. So "Dictionary[string,List[int]]" splits
-        /// wrongly at the inner comma.
+        /// Rewrites nested generic arguments recursively. An arity already present in the base
+        /// name is not added again. The arguments are split at every comma, so an argument that
+        /// is itself a generic of two or more arguments is split wrongly.
         /// </summary>
         private static void _AppendGenericType(StringBuilder builder, string typeName)
         {
@@ -397,7 +396,10 @@ namespace ImportModule
                     string baseName = typeName.Substring(0, idx);
                     builder.Append(baseName);
                     string[] strArrays = typeName.Substring(idx + 1, endIdx - (idx + 1)).Split(',');
-                    builder.Append("`" + strArrays.Length.ToString());
+                    if (!IsGenericTypeName(baseName))
+                    {
+                        builder.Append("`" + strArrays.Length.ToString());
+                    }
                     builder.Append('[');
                     for (idx = 0; idx < strArrays.Length; idx++)
                     {

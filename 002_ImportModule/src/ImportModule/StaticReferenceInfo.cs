@@ -4,7 +4,7 @@ namespace ImportModule
 {
     /// <summary>
     /// A reference to a public static method, by type name and method name, as a type file's
-    /// GetCodeReference or SetCodeReference gives it.
+    /// CodeReference, GetCodeReference or SetCodeReference gives it.
     /// </summary>
     class StaticReferenceInfo
     {
