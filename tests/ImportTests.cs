@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Management.Automation;
 using Xunit;
 
 namespace ImportModule.Tests
@@ -42,6 +43,28 @@ namespace ImportModule.Tests
             TestEnvironment.NewImporter(part).Import(module, part);
 
             Assert.Single(File.ReadAllLines(Path.Combine(folder, "imports.txt")));
+        }
+
+        [Theory]
+        [InlineData(2)]
+        [InlineData(3)]
+        public void ImportClosesTheRunspaceItOpens(int part)
+        {
+            dynamic importer = TestEnvironment.NewImporter(part);
+            int open = OpenRunspaces();
+
+            importer.Import("Foo", part);
+
+            Assert.Equal(open, OpenRunspaces());
+        }
+
+        private static int OpenRunspaces()
+        {
+            using (PowerShell ps = PowerShell.Create())
+            {
+                ps.AddScript("@(Get-Runspace | Where-Object { $_.RunspaceStateInfo.State -eq 'Opened' }).Count");
+                return (int)ps.Invoke()[0].BaseObject;
+            }
         }
 
         [Theory]

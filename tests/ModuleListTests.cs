@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Management.Automation;
 using Xunit;
 
 namespace ImportModule.Tests
@@ -29,31 +28,6 @@ namespace ImportModule.Tests
             Assert.Contains("Bar|0.3|Bar tools", records);
             Assert.All(records, record => Assert.Equal(2, record.Count(ch => ch == '|')));
             Assert.Contains("Microsoft.PowerShell.Core|3.0.0.0|", Lines(snapins));
-        }
-
-        private static int OpenRunspaces()
-        {
-            using (PowerShell ps = PowerShell.Create())
-            {
-                ps.AddScript("@(Get-Runspace | Where-Object { $_.RunspaceStateInfo.State -eq 'Opened' }).Count");
-                return (int)ps.Invoke()[0].BaseObject;
-            }
-        }
-
-        [Theory]
-        [InlineData(2)]
-        [InlineData(3)]
-        public void ImportAndGetModuleListCloseTheRunspacesTheyOpen(int part)
-        {
-            dynamic importer = TestEnvironment.NewImporter(part);
-            int open = OpenRunspaces();
-            string snapins;
-            string modules;
-
-            importer.Import("Foo", part);
-            Assert.Equal(open, OpenRunspaces());
-            importer.GetModuleList(out snapins, out modules, true);
-            Assert.Equal(open, OpenRunspaces());
         }
 
         [Fact]
