@@ -20,7 +20,6 @@ public class CImportModule
     const int POWERSHELLVERSION = 2;
     string Functions;
     private PWSHHost m_ScriptHost;
-    private string LastModule = "";
 
     /// <summary>
     /// Loads the helper script that defines Build-CoreCache and Build-ModuleCache from the embedded
@@ -93,7 +92,7 @@ public class CImportModule
             ModuleLogger = new StreamWriter(logfile);
 
         }
-        catch (Exception exc)
+        catch (Exception)
         {
             MessageBox.Show("Unable to open or create log file.", "Cache Import", MessageBoxButtons.OK);
             myRunSpace.Close();
@@ -137,7 +136,7 @@ public class CImportModule
         sb2.AppendFormat("Build-CoreCache \"{0}\"", OutputDir);
         ps.AddScript(sb2.ToString(), false);
 
-        Collection<PSObject> f = ps.Invoke();
+        ps.Invoke();
         return bStatus;
     }
 
@@ -366,10 +365,10 @@ public class CImportModule
  		        List.Add(result[i].ToString().Trim());
             }
         }
-        catch (System.Management.Automation.RuntimeException ex)
+        catch (System.Management.Automation.RuntimeException)
         {
         }
-        catch (Exception exc)
+        catch (Exception)
         {
         }
 
@@ -385,10 +384,10 @@ public class CImportModule
  		        List.Add(result[i].ToString().Trim());
             }
         }
-        catch (System.Management.Automation.RuntimeException ex)
+        catch (System.Management.Automation.RuntimeException)
         {
         }
-        catch (Exception exc)
+        catch (Exception)
         {
         }
     }
@@ -481,10 +480,10 @@ public class CImportModule
                 }
              }
         }
-        catch (System.Management.Automation.RuntimeException ex)
+        catch (System.Management.Automation.RuntimeException)
         {
         }
-        catch (Exception exc)
+        catch (Exception)
         {
         }
     }
@@ -578,7 +577,7 @@ public class CImportModule
                         s = new System.IO.FileInfo(syntaxFile).Length;
 
                     }
-                    catch (Exception exc)
+                    catch (Exception)
                     {
                         t = 0;
                         s = 0;
@@ -608,10 +607,10 @@ public class CImportModule
                 }
             }
         }
-        catch (System.Management.Automation.RuntimeException ex)
+        catch (System.Management.Automation.RuntimeException)
         {
         }
-        catch (Exception exc)
+        catch (Exception)
         {
         }
 	}
@@ -673,7 +672,7 @@ public class CImportModule
         #region Generate Core Scriptable Cache
         // The core cache is built before any snapin or module is imported, while the runspace
         // still holds only the core set. Autoloading is turned back on only after this step.
-        GenerateCacheForCore(ref myRunSpace,  2);
+        GenerateCacheForCore(ref myRunSpace, POWERSHELLVERSION);
         powershell.Commands.Clear();
         powershell.AddScript("$PSModuleAutoloadingPreference = \"All\"");
         powershell.Invoke();
@@ -705,7 +704,7 @@ public class CImportModule
             {
 
                 StringBuilder tsnapin = new StringBuilder();
-                GenerateCacheForSnapin(module, ref myRunSpace, ref tsnapin, 2, ModuleLogger);
+                GenerateCacheForSnapin(module, ref myRunSpace, ref tsnapin, POWERSHELLVERSION, ModuleLogger);
 
                 ModuleLogger.WriteLine(tsnapin.ToString());
                 if (tsnapin.Length != 0)
@@ -757,7 +756,7 @@ public class CImportModule
 
                         Logger.WriteLine(module);
 
-                        GenerateCacheForModule(module, ref myRunSpace, ref tmodule, 2, Logger);
+                        GenerateCacheForModule(module, ref myRunSpace, ref tmodule, POWERSHELLVERSION, Logger);
 
                        StringBuilder sbsave = new StringBuilder();
                        Logger.WriteLine(tmodule.ToString());
@@ -879,7 +878,7 @@ public class CImportModule
             }
 
         }
-        catch (Exception ex)
+        catch (Exception)
         { 
         }
     }
@@ -923,7 +922,7 @@ public class CImportModule
             }
 
         }
-        catch (Exception ex)
+        catch (Exception)
         {
         }
     }
