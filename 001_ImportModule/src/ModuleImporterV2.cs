@@ -51,8 +51,8 @@ public class CImportModule
 
         string logfile = "";
 
-        string AdminMyDocs = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        string CacheDir = AdminMyDocs + "/LORLALOR/CachedData 2.1/Local Machine";
+        string AppDataDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        string LogDir = AppDataDir + "/LORLALOR/CachedData 2.1/Local Machine";
         Runspace myRunSpace = RunspaceFactory.CreateRunspace(m_ScriptHost);
         // With a default choice returned and dialogs suppressed, a module that prompts during
         // import cannot stop the silent run.
@@ -73,7 +73,7 @@ public class CImportModule
 
         #endregion
 
-        logfile = CacheDir + "/";
+        logfile = LogDir + "/";
         // IntPtr.Size is 8 in a 64-bit process. Separate log names keep 32-bit and 64-bit runs
         // from overwriting each other's log.
         if (IntPtr.Size == 8)
@@ -473,9 +473,9 @@ public class CImportModule
                 if (result[i] != null)
                 {
                     {
-                        string n = result[i].ToString().Trim();
-                        if (!(n.ToLower().Contains("powersploit"))) 	        
-                        	List.Add(n);
+                        string name = result[i].ToString().Trim();
+                        if (!(name.ToLower().Contains("powersploit"))) 	        
+                        	List.Add(name);
                     }                
                 }
              }
@@ -525,85 +525,85 @@ public class CImportModule
             {
                 if (result[i] != null)
                 {
-                    string n = result[i].ToString().Trim();
+                    string name = result[i].ToString().Trim();
 
-                    if (n.ToLower().Contains("powersploit")) continue;
+                    if (name.ToLower().Contains("powersploit")) continue;
                     #region build path to long filename
 
                     StringBuilder longpath = new StringBuilder();
-                        string v;
+                        string version;
                         if (result[i + 1] != null)
                         {
-                            v = result[i + 1].ToString().Trim();
+                            version = result[i + 1].ToString().Trim();
                         }
                         else
                         {
-                            v = "0.0.0.0";
+                            version = "0.0.0.0";
                         }
 
-                    string d;
+                    string description;
                     if (result[i + 2] != null)
                     {
-                        d = result[i + 2].ToString().Trim();
+                        description = result[i + 2].ToString().Trim();
                     }
                     else
                     {
-                        d = "";
+                        description = "";
                     }
 
-                    if (v.Length > 0)
+                    if (version.Length > 0)
                     {
                         // Example: module "Foo" with version "1.2" gives CacheDir + "/Foo.1.2.".
                         // The file names below then end in "cmdlets", "alias" and "syntax".
                         // CacheDir already ends in a slash, so the separator appears twice.
-                        longpath.AppendFormat("{0}/{1}.{2}.", CacheDir, n, v);
+                        longpath.AppendFormat("{0}/{1}.{2}.", CacheDir, name, version);
                     }
                     else
                     {
-                        longpath.AppendFormat("{0}/{1}.", CacheDir, n);
+                        longpath.AppendFormat("{0}/{1}.", CacheDir, name);
                     }
 
                     string cmdletFile = longpath.ToString() + "cmdlets";
                     string aliasFile = longpath.ToString() + "alias";
                     string syntaxFile = longpath.ToString() + "syntax";
-                    long t = 0;
-                    long s = 0;
+                    long cmdletLength = 0;
+                    long syntaxLength = 0;
                     
                     try
                     {
                         // FileInfo.Length throws for a file that does not exist. Both sizes then
                         // fall back to 0, which marks the module for rebuilding.
-                        t = new System.IO.FileInfo(cmdletFile).Length;
-                        s = new System.IO.FileInfo(syntaxFile).Length;
+                        cmdletLength = new System.IO.FileInfo(cmdletFile).Length;
+                        syntaxLength = new System.IO.FileInfo(syntaxFile).Length;
 
                     }
                     catch (Exception)
                     {
-                        t = 0;
-                        s = 0;
+                        cmdletLength = 0;
+                        syntaxLength = 0;
                     }
 
                     // A module is rebuilt if any of its three files is missing or if its cmdlets
                     // or syntax file is empty. An empty alias file is accepted.
-                    if (!System.IO.File.Exists(cmdletFile) || !System.IO.File.Exists(aliasFile) || !System.IO.File.Exists(syntaxFile) || t == 0 || s == 0)
+                    if (!System.IO.File.Exists(cmdletFile) || !System.IO.File.Exists(aliasFile) || !System.IO.File.Exists(syntaxFile) || cmdletLength == 0 || syntaxLength == 0)
                     {
                         // Several installed versions of one module share a name, so the name is
                         // queued only once.
-                        if (!UpdateList.Contains(n)) UpdateList.Add(n);
+                        if (!UpdateList.Contains(name)) UpdateList.Add(name);
                     }
                     #endregion
 
                     StringBuilder sb1 = new StringBuilder();
-                    d = d.Replace("\r\n", " ");
-                    d = d.Replace("\r", "");
-                    d = d.Replace("\n", " ");
-                    sb1.AppendFormat("{0}|{1}|{2}", n, v, d);
+                    description = description.Replace("\r\n", " ");
+                    description = description.Replace("\r", "");
+                    description = description.Replace("\n", " ");
+                    sb1.AppendFormat("{0}|{1}|{2}", name, version, description);
                     Info.AppendLine(sb1.ToString());
 
 
                     // Every listed module is recorded here and in Info, whether or not it needs
                     // rebuilding. Only UpdateList decides what gets regenerated.
-                    List.Add(n);
+                    List.Add(name);
                 }
             }
         }
@@ -628,11 +628,11 @@ public class CImportModule
 
         m_ScriptHost = new PWSHHost();
 
-        string AdminMyDocs = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        AdminMyDocs += "/LORLALOR/CachedData 2.1/Local Machine";
-        if (!System.IO.Directory.Exists(AdminMyDocs))
+        string LogDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        LogDir += "/LORLALOR/CachedData 2.1/Local Machine";
+        if (!System.IO.Directory.Exists(LogDir))
         {
-            System.IO.Directory.CreateDirectory(AdminMyDocs);
+            System.IO.Directory.CreateDirectory(LogDir);
         }
         string CacheDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         CacheDir += "/LORLALOR/PresetCache 2.1/ModuleCacheV2/";
@@ -687,7 +687,7 @@ public class CImportModule
 
             GetSnapins(ref myRunSpace, ref SnapinList);
 
-            logfile = AdminMyDocs + "/";
+            logfile = LogDir + "/";
             if (IntPtr.Size == 8)
             {
                 logfile += "SnapinV2_64bit.log";
@@ -718,7 +718,7 @@ public class CImportModule
 
         #endregion
 
-        logfile = AdminMyDocs + "/";
+        logfile = LogDir + "/";
         if (IntPtr.Size == 8)
         {
             logfile += "ModuleV2_64bit.log";
