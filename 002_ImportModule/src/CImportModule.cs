@@ -16,7 +16,6 @@ public class CImportModule
     private const int POWERSHELLVERSION = 3;
     private String Functions;
     private PWSHHost m_ScriptHost;
-    string LastModule = "";
 
     /// <summary>
     /// This loads the embedded helper script once. The script is run in every new runspace before
@@ -24,12 +23,12 @@ public class CImportModule
     /// </summary>
     public CImportModule()
     {
-        Assembly thisExe;
-        thisExe = System.Reflection.Assembly.GetExecutingAssembly();
+        Assembly thisAssembly;
+        thisAssembly = System.Reflection.Assembly.GetExecutingAssembly();
 
         string functionsFile = "ImportModule.ImportCode.ps1";
 
-        using (Stream functionstream = thisExe.GetManifestResourceStream(functionsFile))
+        using (Stream functionstream = thisAssembly.GetManifestResourceStream(functionsFile))
         {
             using (StreamReader sr = new StreamReader(functionstream))
             {
@@ -133,7 +132,6 @@ public class CImportModule
 
         StringBuilder cmd = new StringBuilder();
         cmd.AppendFormat("Build-CoreCache \"{0}\"", cachePath); 
-        String cmdtest = cmd.ToString();
 
         ps.AddScript(cmd.ToString(),false);
         ps.Invoke();
@@ -161,19 +159,19 @@ public class CImportModule
             ps.Commands.Clear();
             ps.AddScript("$PSHome");
             Collection<PSObject> collPSObjects = ps.Invoke();
-            var theArray = Directory.GetFiles(collPSObjects[0].ToString(), "*.ps1xml", SearchOption.TopDirectoryOnly);
-            var collectionResults = new Collection<string>();
+            var ps1xmlFiles = Directory.GetFiles(collPSObjects[0].ToString(), "*.ps1xml", SearchOption.TopDirectoryOnly);
+            var typeSourceFiles = new Collection<string>();
 
-            foreach (string thisFile in theArray)
+            foreach (string thisFile in ps1xmlFiles)
             {
                 if (!thisFile.EndsWith(".Format.ps1xml", StringComparison.OrdinalIgnoreCase))
                 {
-                    collectionResults.Add(thisFile);
+                    typeSourceFiles.Add(thisFile);
                 }
             }
 
-            string[] sourceFile = new string[collectionResults.Count];
-            collectionResults.CopyTo(sourceFile, 0);
+            string[] sourceFile = new string[typeSourceFiles.Count];
+            typeSourceFiles.CopyTo(sourceFile, 0);
 
             PSTypeFileConverter.ConvertTypeFilesToCache(typeFile, sourceFile, true,CacheRunSpace);            
             return CoreCacheCurrent;
@@ -244,7 +242,6 @@ public class CImportModule
                 script.Append("if($ModuleNew) {\r\n");
                 script.AppendFormat("Build-ModuleCache $ModuleNew \"{0}\"\r\n$ModuleNew.name\r\n$ModuleNew.version\r\n$ModuleNew.description\r\n", cachePath);
                 script.Append("}\r\n");
-                script.ToString();
                 ps.Commands.Clear();
                 ps.AddScript(script.ToString(), false);
                 collPSObjects = ps.Invoke();
@@ -253,7 +250,7 @@ public class CImportModule
                 if (collPSObjects.Count >= 2)
                 {
                     StringBuilder infoBuilder = new StringBuilder();
-                    string file = collPSObjects[0].ToString().Trim();
+                    string name = collPSObjects[0].ToString().Trim();
                     string version = collPSObjects[1].ToString().Trim();
                     string description = (collPSObjects.Count > 2 && collPSObjects[2] != null) ? collPSObjects[2].ToString().Trim() : "";
                     description = description.Replace("\r\n", " ");
@@ -262,9 +259,9 @@ public class CImportModule
                     // Records are joined with "\n" and no leading separator, so Info holds
                     // "name|version|description" lines for every module found under one path.
                     if(moduleCounter > 0)
-                        infoBuilder.AppendFormat("\n{0}|{1}|{2}", file, version, description);
+                        infoBuilder.AppendFormat("\n{0}|{1}|{2}", name, version, description);
                     else
-                        infoBuilder.AppendFormat("{0}|{1}|{2}", file, version, description);
+                        infoBuilder.AppendFormat("{0}|{1}|{2}", name, version, description);
                     Info.Append(infoBuilder.ToString());
                     moduleCount++;
                 }
@@ -348,7 +345,6 @@ public class CImportModule
             {
                 StringBuilder script = new StringBuilder();
                 script.AppendFormat("Build-ModuleCache $module \"{0}\"\r\n$module.name\r\n$module.version.ToString()\r\n$module.description\r\n", cachePath);
-                script.ToString();
                 ps.Commands.Clear();
                 ps.AddScript(script.ToString(), false);
                 collPSObjects = ps.Invoke();
@@ -356,16 +352,16 @@ public class CImportModule
                 if (collPSObjects.Count >= 2)
                 {
                     StringBuilder infoBuilder = new StringBuilder();
-                    string file = collPSObjects[0].ToString().Trim();
+                    string name = collPSObjects[0].ToString().Trim();
                     string version = collPSObjects[1].ToString().Trim();
                     string description = (collPSObjects.Count > 2 && collPSObjects[2] != null) ? collPSObjects[2].ToString().Trim() : "";
                     description = description.Replace("\r\n", " ");
                     description = description.Replace("\r", "");
                     description = description.Replace("\n", " ");
                     if(i > 0)
-                        infoBuilder.AppendFormat("\n{0}|{1}|{2}", file, version, description);
+                        infoBuilder.AppendFormat("\n{0}|{1}|{2}", name, version, description);
                     else
-                        infoBuilder.AppendFormat("{0}|{1}|{2}", file, version, description);
+                        infoBuilder.AppendFormat("{0}|{1}|{2}", name, version, description);
                     Info.Append(infoBuilder.ToString());
                 }
             }
@@ -611,13 +607,11 @@ public class CImportModule
             }
         }
 
-        catch (System.Management.Automation.RuntimeException e)
+        catch (System.Management.Automation.RuntimeException)
         {
-            String message = e.Message; 
         }
-        catch (Exception e)
+        catch (Exception)
         {
-            String message = e.Message; 
         }
     }
 
@@ -642,8 +636,7 @@ public class CImportModule
         List<string> ListSnapins = new List<string>();
         List<string> ListModules = new List<string>();
         List<string> UpdatedList = new List<string>();
-        StringBuilder M_Info = new StringBuilder();
-        StringBuilder S_Info = new StringBuilder();
+        StringBuilder moduleInfo = new StringBuilder();
 
         Runspace myRunSpace = RunspaceFactory.CreateRunspace(m_ScriptHost);
         // Set the Host UI to Silent mode.
@@ -720,7 +713,7 @@ public class CImportModule
             LogName += "ModuleV" + POWERSHELLVERSION.ToString() + "_32bit.log";
         }
         logFile = new StreamWriter(LogName);
-        GetUpdatedModules(ref myRunSpace, ref ListModules, ref UpdatedList, ref M_Info);
+        GetUpdatedModules(ref myRunSpace, ref ListModules, ref UpdatedList, ref moduleInfo);
         // When the core cache had to be rebuilt, every listed module is rebuilt too, not only the
         // ones whose cache files are missing.
         if (!CorePreCacheCurrent)
@@ -781,11 +774,11 @@ public class CImportModule
                         string fileSyntaxName = Filepath.ToString() + "syntax";
                         if ((!File.Exists(fileCmdletName)) || (!File.Exists(fileAliasName)) || (!File.Exists(fileSyntaxName)))
                         {
-                            StringBuilder intfo = new StringBuilder();
-                            intfo.Append("ERROR: Pre-Cache files for ");
-                            intfo.Append(moduleName);
-                            intfo.Append(" where not generated");
-                            logFile.WriteLine(intfo.ToString());
+                            StringBuilder error = new StringBuilder();
+                            error.Append("ERROR: Pre-Cache files for ");
+                            error.Append(moduleName);
+                            error.Append(" where not generated");
+                            logFile.WriteLine(error.ToString());
                         }
                     }
                     catch (Exception e)
@@ -803,7 +796,7 @@ public class CImportModule
         snapinInfo.AppendLine("Microsoft.PowerShell.Core|3.0.0.0|");
 
         Snapins = snapinInfo.ToString();
-        Modules = M_Info.ToString();
+        Modules = moduleInfo.ToString();
         logFile.WriteLine(Snapins);
         logFile.WriteLine(Modules);
 
@@ -853,9 +846,8 @@ public class CImportModule
                 Info.Append(info);
             }
         }
-        catch (Exception e)
+        catch (Exception)
         {
-            String message = e.Message;
             return;
         }
     }
@@ -893,9 +885,8 @@ public class CImportModule
                 Info.Append(info);
             }
         }
-        catch (Exception e)
+        catch (Exception)
         {
-            String message = e.Message;
             return;
         }
     }
