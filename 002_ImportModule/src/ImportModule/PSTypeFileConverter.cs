@@ -37,17 +37,17 @@ namespace ImportModule
             {
                 try
                 {
-                    XDocument language;
+                    XDocument document;
                     // DTDs are ignored and no resolver is set, so loading a type file never
                     // fetches external entities or schemas.
                     XmlReaderSettings settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
                     using (XmlReader reader = XmlReader.Create(typeFileName, settings))
                     {
-                        language = XDocument.Load(reader);
+                        document = XDocument.Load(reader);
                     }
-                    if (language != null)
+                    if (document != null)
                     {
-                        var root = language.Root;
+                        var root = document.Root;
                         ConvertXMLToTypeData(root, ref typeDataExtenders);
                     }
                 }
@@ -395,15 +395,15 @@ namespace ImportModule
                 {
                     string baseName = typeName.Substring(0, idx);
                     builder.Append(baseName);
-                    string[] strArrays = typeName.Substring(idx + 1, endIdx - (idx + 1)).Split(',');
+                    string[] typeArguments = typeName.Substring(idx + 1, endIdx - (idx + 1)).Split(',');
                     if (!IsGenericTypeName(baseName))
                     {
-                        builder.Append("`" + strArrays.Length.ToString());
+                        builder.Append("`" + typeArguments.Length.ToString());
                     }
                     builder.Append('[');
-                    for (idx = 0; idx < strArrays.Length; idx++)
+                    for (idx = 0; idx < typeArguments.Length; idx++)
                     {
-                        string item = strArrays[idx];
+                        string item = typeArguments[idx];
                         if (idx > 0)
                         {
                             builder.Append(',');
@@ -432,15 +432,15 @@ namespace ImportModule
                 {
                     string baseName = typeName.Substring(0, idx);
                     StringBuilder builder = new StringBuilder(baseName);
-                    string[] strArrays = typeName.Substring(idx + 1, endIdx - (idx + 1)).Split(',');
+                    string[] typeArguments = typeName.Substring(idx + 1, endIdx - (idx + 1)).Split(',');
                     if (!IsGenericTypeName(baseName))
                     {
-                        builder.Append("`" + strArrays.Length.ToString());
+                        builder.Append("`" + typeArguments.Length.ToString());
                     }
                     builder.Append('[');
-                    for (idx = 0; idx < strArrays.Length; idx++)
+                    for (idx = 0; idx < typeArguments.Length; idx++)
                     {
-                        string item = strArrays[idx];
+                        string item = typeArguments[idx];
                         if (idx > 0)
                         {
                             builder.Append(',');
