@@ -79,16 +79,14 @@ namespace ImportModule
         {
             SecureString secString = new SecureString();
 
-            PSCredential psCredential = new PSCredential("", secString);
-            return psCredential;
+            return new PSCredential("", secString);
         }
         public override PSCredential PromptForCredential(string caption, string message, string userName, string targetName,
                                                   PSCredentialTypes allowedCredentialTypes, PSCredentialUIOptions options)
         {
             SecureString secString = new SecureString();
 
-            PSCredential invalidCredObject = new PSCredential("", secString);
-            return invalidCredObject;
+            return new PSCredential("", secString);
         }
 
         public override PSHostRawUserInterface RawUI
@@ -131,7 +129,7 @@ namespace ImportModule
         {
             if (UseDebugConsole)
             {
-                SendMessage(m_HostWindow, WMU_CONSOLEOUTPUT, (System.IntPtr)((uint)Stream.Debug), string.Format(System.Globalization.CultureInfo.CurrentCulture, "DEBUG: {0}", new object[] { message }));
+                SendMessage(m_HostWindow, WMU_CONSOLEOUTPUT, (IntPtr) Stream.Debug, string.Format(System.Globalization.CultureInfo.CurrentCulture, "DEBUG: {0}", new object[] { message }));
             }
             else
             {
